@@ -46,7 +46,7 @@ namespace mileMex
                                       SocketType.Stream,
                                       ProtocolType.Tcp);
 
-            clientSocket.Connect("192.168.19.33", 23);
+            clientSocket.Connect(Environment.GetEnvironmentVariable("MILEMEX_DEVICE_IP") ?? "192.168.19.33", 23);
             clientSocket.SendTimeout = 60*1000;        // 60s sent      timeout
             clientSocket.ReceiveTimeout = 60*1000;     // 60s receive timeout
         }
