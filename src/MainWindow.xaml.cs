@@ -16,7 +16,7 @@ namespace mileMex
 
         private Spicall spicall;
 
-        private Timer linkTimer;
+        private Timer linkTimer;    // held, so that the link watch keeps running
 
         private int isDeviceBusy;   // 1 while a device call runs: Spicall keeps one socket.
 
