@@ -53,9 +53,12 @@ namespace mileMex
 
         public void CloseSocket()
         {
-            if (clientSocket != null && clientSocket.Connected)
+            if (clientSocket != null)
             {
-                clientSocket.Shutdown(SocketShutdown.Both);
+                if (clientSocket.Connected)
+                {
+                    clientSocket.Shutdown(SocketShutdown.Both);
+                }
                 clientSocket.Close();
             }
         }
@@ -550,7 +553,7 @@ namespace mileMex
                         }
                         Console.WriteLine("lanbeNor AP Connected. IP Address : {0}", strIPAddr);
 
-                        tmpMacAddr01 = strSSID.Substring("DIRECT-".Length, "010ca9".Length);
+                        tmpMacAddr01 = strSSID.Substring("DIRECT-".Length, Math.Min("010ca9".Length, strSSID.Length - "DIRECT-".Length));
 
                         if (String.Compare(MacAddress, 0, tmpMacAddr01, 0, "010ca9".Length) == 0)
                         {
@@ -698,14 +701,14 @@ namespace mileMex
             while (true)
             {
                 Thread.Sleep(100);                                   //wait some datas
-                rxBytes    = clientSocket.Receive(bPreviewBuff, totalBytes, 38400, SocketFlags.None);
+                rxBytes    = clientSocket.Receive(bPreviewBuff, totalBytes, Math.Min(38400, bPreviewBuff.Length - totalBytes), SocketFlags.None);
                 if (rxBytes == 0)
                 {
                     throw new SocketException((int)SocketError.ConnectionReset);
                 }
                 if (rxBytes > 0)
                 {
-                    if (rxBytes == 11)
+                    if (totalBytes + rxBytes == 11)
                     {
                         string strBuf = Encoding.UTF8.GetString(bPreviewBuff, 0, "nodatasend".Length);
                         if (String.Compare(strBuf, "nodatasend") == 0)
@@ -726,7 +729,7 @@ namespace mileMex
                         mainWnd.Notify_Scan(7, totalLines, bPreviewBuff);
                     }
 
-                    String pfbuf = Encoding.UTF8.GetString(bPreviewBuff, totalBytes - 11, "previewend".Length);
+                    String pfbuf = Encoding.UTF8.GetString(bPreviewBuff, Math.Max(0, totalBytes - 11), "previewend".Length);
                     if (String.Compare(pfbuf, "previewend") == 0)
                     {
                         break;
@@ -813,8 +816,10 @@ namespace mileMex
 
         private void Sleep(int ms)
         {
-            ManualResetEvent mre = new ManualResetEvent(false);
-            mre.WaitOne(ms);
+            using (ManualResetEvent mre = new ManualResetEvent(false))
+            {
+                mre.WaitOne(ms);
+            }
         }
     }
 }

@@ -30,18 +30,18 @@ namespace mileMex
             scanner.Stop();
         }
 
-        // A 1280 x 400 page: its preview is 640 x 200, its standard JPEG 640 x 200.
-        private void FeedPage()
+        // By default a 1280 x 400 page: its preview is 640 x 200, its standard JPEG 640 x 200.
+        private void FeedPage(int width = 1280, int height = 400)
         {
-            byte[] rgb = new byte[1280 * 400 * 3];
+            byte[] rgb = new byte[width * height * 3];
             for (int i = 0; i < rgb.Length; i++)
             {
-                rgb[i] = (byte)(i / 3840);
+                rgb[i] = (byte)(i / (width * 3));
             }
             string path = Path.GetTempFileName();
             using (FileStream file = File.Create(path))
             {
-                new ImageWriter().WritePng(rgb, 1280, 400, StbImageWriteSharp.ColorComponents.RedGreenBlue, file);
+                new ImageWriter().WritePng(rgb, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, file);
             }
             scanner.Feed(path);
             File.Delete(path);
@@ -127,6 +127,18 @@ namespace mileMex
             Assert.Equal((1280, 400), (fine.Width, fine.Height));
         }
 
+        [Fact]
+        public void Scan_takes_a_long_page_whose_preview_nearly_fills_the_buffer()
+        {
+            scanner.Start();
+            FeedPage(640, 4368);
+
+            new Spicall().Scan();
+
+            Assert.Equal(4368, window.Calls.Single(c => c.Code == 8).N);
+            Assert.Equal(9, window.Calls.Last().Code);
+        }
+
         [Theory]
         [InlineData(true, 17)]
         [InlineData(false, 19)]
@@ -172,6 +184,9 @@ namespace mileMex
             Assert.Equal(2, spicall.ChkSSID());
             Assert.Equal(1, spicall.ChkSSID());
 
+            Environment.SetEnvironmentVariable("WLAN_SSID", "DIRECT-ab");
+            Assert.Equal(2, new Spicall().ChkSSID());
+
             Environment.SetEnvironmentVariable("WLAN_SSID", "HomeNetwork");
             Assert.Equal(0, new Spicall().ChkSSID());
         }
@@ -183,10 +198,14 @@ namespace mileMex
             {
             }
 
-            new Spicall().Status();
+            Spicall spicall = new Spicall();
+            spicall.Status();   // the first failed call also opens the runtime's own handles
+            int handles = Directory.GetFiles("/proc/self/fd").Length;
+            spicall.Status();
 
-            Assert.Equal(new[] { 0 }, Codes("Status"));
-            Assert.Single(MessageBox.Shown);
+            Assert.Equal(new[] { 0, 0 }, Codes("Status"));
+            Assert.Equal(2, MessageBox.Shown.Count);
+            Assert.Equal(handles, Directory.GetFiles("/proc/self/fd").Length);
         }
     }
 }
