@@ -514,16 +514,14 @@ namespace mileMex
                     if (String.Compare(wlanIface.InterfaceState.ToString(), "Connected") == 0)
                     {
                         Wlan.WlanAvailableNetwork[]    wlanAvailableNetworks;
-                        Wlan.WlanAvailableNetwork      wlanAvailableNetwork;
                         try
                         {
                             wlanAvailableNetworks = wlanIface.GetAvailableNetworkList(Wlan.WlanGetAvailableNetworkFlags.IncludeAllManualHiddenProfiles);
                             foreach (Wlan.WlanAvailableNetwork network in wlanAvailableNetworks)
                             {
-                                wlanAvailableNetwork = network;
-                                if ((wlanAvailableNetwork.flags & Wlan.WlanAvailableNetworkFlags.Connected) == Wlan.WlanAvailableNetworkFlags.Connected)
+                                if ((network.flags & Wlan.WlanAvailableNetworkFlags.Connected) == Wlan.WlanAvailableNetworkFlags.Connected)
                                 {
-                                    strSSID = Encoding.ASCII.GetString(wlanAvailableNetwork.dot11Ssid.SSID, 0, (int)wlanAvailableNetwork.dot11Ssid.SSIDLength);
+                                    strSSID = Encoding.ASCII.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength);
                                 }
 
 
